@@ -76,6 +76,9 @@ namespace AWAS
 			InitializeComponent();
 
 			this.Appl = pAppl;
+			cmbTransGrid.SelectedIndexChanged += delegate { SetUI(); };
+			rbTransSubValue.CheckedChanged += delegate { updateTransSubUI(); };
+			cmbWaterTable.SelectedIndexChanged += delegate { waterTableLayerNeedsUpdate = true; };
 			ttTrib.SetToolTip(this.cmbTributaries, "Warning: when using this option, the program will only consider trib lines when looking for river intersections. The river is only used when calculating the distance and transmissivity from the bottom of the trib to the river." );
 		}
 
@@ -551,6 +554,7 @@ namespace AWAS
 				this.chkArithmeticMean.Checked = Convert.ToString(key1.GetValue("ArithmeticMean")) == "1";
 				this.chkHarmonicMean.Checked = Convert.ToString(key1.GetValue("HarmonicMean")) == "1";
 				this.rbTransUseZero.Checked = Convert.ToString(key1.GetValue("TransmissivityKeepZeroVals")) == "1";
+				this.rbTransSubValue.Checked = Convert.ToString(key1.GetValue("TransmissivityKeepZeroVals")) == "0";
 			}
 			SetUI();
 		}
@@ -642,6 +646,11 @@ namespace AWAS
 			if ( cmbBoundary.Items.Count > 0 )
 			{
 				cmbBoundary.SelectedIndex = 0;
+			}
+
+			if ( cmbTributaries.Items.Count > 0 )
+			{
+				cmbTributaries.SelectedIndex = 0;
 			}
 
 			if ( cmbWell.Items.Count > 0 )
@@ -1004,7 +1013,7 @@ namespace AWAS
 							// Sample markers are tagged "Graphic", the name ProcessPoint deletes
 							// when "Delete Old Graphics" is checked.
 							ArcGIS_utils.PlaceGraphicPoint(this.Appl.Document as IMxDocument, pPtOnTransLine,
-								(int)(255*(currDist)), 255, 0, 100, "Graphic" );
+								(int)(255*(currDist)/(float)pTransLine.Length), 255, 0, 100, "Graphic" );
 							ArcGIS_utils.PlaceGraphicText(this.Appl.Document as IMxDocument, pPtOnTransLine,
 								transList.Count.ToString(), (int)(255*(currDist)/(float)pTransLine.Length), 0, 0 );
 						}
@@ -1351,7 +1360,9 @@ namespace AWAS
 			}
 			else
 			{
-				rVal[0] = -1;
+				// Without a boundary layer the river distance of a trace that reached the river stays.
+				if ( lastFlowDir != 0 )
+					rVal[0] = -1;
 				rVal[1] = -1;
 			}
 			return rVal;
