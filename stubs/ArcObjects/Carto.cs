@@ -110,7 +110,7 @@ namespace ESRI.ArcGIS.Carto
         public IGraphicsContainer GraphicsContainer { get { return m_graphics; } }
 
         /// <summary>The extent of all layers.</summary>
-        public IEnvelope FullExtent
+        internal IEnvelope FullExtent
         {
             get
             {

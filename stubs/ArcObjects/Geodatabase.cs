@@ -168,7 +168,7 @@ namespace ESRI.ArcGIS.Geodatabase
             }
         }
 
-        public int OID { get { return (int)Values[0]; } }
+        internal int OID { get { return (int)Values[0]; } }
         public IGeometry Shape { get; private set; }
         public IGeometry ShapeCopy { get { return (IGeometry)((GeometryBase)Shape).Clone(); } }
         public IFields Fields { get { return m_class; } }

@@ -12,10 +12,10 @@ using NtsGeometry = NetTopologySuite.Geometries.Geometry;
 
 namespace ESRI.ArcGIS.Geometry
 {
-    public enum esriGeometryType { esriGeometryNull = 0, esriGeometryPoint = 1, esriGeometryMultipoint = 2, esriGeometryPolyline = 3, esriGeometryPolygon = 4 }
+    public enum esriGeometryType { esriGeometryPoint = 1, esriGeometryPolyline = 3, esriGeometryPolygon = 4 }
     public enum esriSegmentExtension { esriNoExtension = 0 }
     public enum esriGeometryDimension { esriGeometry0Dimension = 1 }
-    public enum esriUnits { esriUnknownUnits = 0, esriFeet = 3, esriMeters = 9 }
+    public enum esriUnits { esriFeet = 3, esriMeters = 9 }
 
     public interface ISpatialReference { }
 
@@ -27,8 +27,8 @@ namespace ESRI.ArcGIS.Geometry
 
     public interface IPoint : IGeometry
     {
-        double X { get; set; }
-        double Y { get; set; }
+        double X { get; }
+        double Y { get; }
         void PutCoords(double x, double y);
     }
 
@@ -160,14 +160,15 @@ namespace ESRI.ArcGIS.Geometry
         public PointClass() { }
         internal PointClass(double x, double y) { PutCoords(x, y); }
 
-        public double X { get { return m_x; } set { m_x = value; m_empty = false; } }
-        public double Y { get { return m_y; } set { m_y = value; m_empty = false; } }
+        public double X { get { return m_x; } }
+        public double Y { get { return m_y; } }
         public override bool IsEmpty { get { return m_empty; } }
 
         public void PutCoords(double x, double y)
         {
-            X = x;
-            Y = y;
+            m_x = x;
+            m_y = y;
+            m_empty = false;
         }
 
         internal Coordinate Coordinate { get { return new Coordinate(m_x, m_y); } }
