@@ -73,10 +73,7 @@ namespace ArcGIS_Utils
 		public static IPoint HasIntersection(IMxDocument pMxDoc, IPoint pFromPoint, IPoint pToPoint, 
 			IFeatureLayer pFLayer, int iTolerance, bool bIgnoreEnds)
 		{
-			object Index = System.Type.Missing;
-			IPointCollection pSegPC = new PolylineClass();
-			pSegPC.AddPoint(pFromPoint, ref Index, ref Index);
-			pSegPC.AddPoint(pToPoint, ref Index, ref Index);
+			IPolyline pSegment = MakeSegment(pFromPoint, pToPoint);
 			IProximityOperator pFromProx = pFromPoint as IProximityOperator;
 			IProximityOperator pToProx = pToPoint as IProximityOperator;
 			// Coordinates computed on the same line differ in their last digits.
@@ -91,7 +88,7 @@ namespace ArcGIS_Utils
 				IGeometry pShape = pFeat.ShapeCopy;
 				if ( pShape is IPolygon )
 					pShape = (pShape as ITopologicalOperator2).Boundary;
-				IPointCollection pCross = (pShape as ITopologicalOperator2).Intersect(pSegPC as IGeometry, 
+				IPointCollection pCross = (pShape as ITopologicalOperator2).Intersect(pSegment, 
 					esriGeometryDimension.esriGeometry0Dimension) as IPointCollection;
 				for ( int i=0; i < pCross.PointCount; i++ )
 				{
@@ -128,13 +125,9 @@ namespace ArcGIS_Utils
 		public static bool TestNearestPoint(IPoint pFromPoint, ILine pDirLine, IPolyline pCrossLine, 
 			IPolyline pSegment, ref double dDist, ref IPoint pPoint)
 		{
-			object Index = System.Type.Missing;
-			IPointCollection pDirPC = new PolylineClass();
-			pDirPC.AddPoint(pDirLine.FromPoint, ref Index, ref Index);
-			pDirPC.AddPoint(pDirLine.ToPoint, ref Index, ref Index);
 			IProximityOperator pFromProx = pFromPoint as IProximityOperator;
 			bool bFound = false;
-			foreach ( IGeometry pTestLine in new IGeometry[] { pDirPC as IGeometry, pCrossLine } )
+			foreach ( IGeometry pTestLine in new IGeometry[] { MakeSegment(pDirLine.FromPoint, pDirLine.ToPoint), pCrossLine } )
 			{
 				IPointCollection pCross = (pSegment as ITopologicalOperator2).Intersect(pTestLine, 
 					esriGeometryDimension.esriGeometry0Dimension) as IPointCollection;
@@ -181,11 +174,7 @@ namespace ArcGIS_Utils
 
 		public static void PlaceGraphicLine(IMxDocument pMxDoc, ILine pLine, int red, int green, int blue)
 		{
-			object Index = System.Type.Missing;
-			IPointCollection pPC = new PolylineClass();
-			pPC.AddPoint(pLine.FromPoint, ref Index, ref Index);
-			pPC.AddPoint(pLine.ToPoint, ref Index, ref Index);
-			PlaceGraphicPolyLine(pMxDoc, pPC as IPolyline, red, green, blue);
+			PlaceGraphicPolyLine(pMxDoc, MakeSegment(pLine.FromPoint, pLine.ToPoint), red, green, blue);
 		}
 
 		public static void PlaceGraphicPolyLine(IMxDocument pMxDoc, IPolyline pPolyline, int red, int green, int blue)
@@ -251,6 +240,15 @@ namespace ArcGIS_Utils
 			pElem.Geometry = pGeometry;
 			(pElem as IElementProperties).Name = sName;
 			pMxDoc.ActiveView.GraphicsContainer.AddElement(pElem, 0);
+		}
+
+		private static IPolyline MakeSegment(IPoint pFromPoint, IPoint pToPoint)
+		{
+			object Index = System.Type.Missing;
+			IPointCollection pPC = new PolylineClass();
+			pPC.AddPoint(pFromPoint, ref Index, ref Index);
+			pPC.AddPoint(pToPoint, ref Index, ref Index);
+			return pPC as IPolyline;
 		}
 
 		private static IRgbColor GetRGBColor(int red, int green, int blue)

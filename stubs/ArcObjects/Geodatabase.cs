@@ -102,17 +102,14 @@ namespace ESRI.ArcGIS.Geodatabase
                 : esriGeometryType.esriGeometryPolygon;
         }
 
-        internal int FieldIndex(string name, object sample)
+        /// <summary>Adds a field for a GeoJSON property that has none yet, typed after its value.</summary>
+        internal void AddPropertyField(string name, object sample)
         {
-            int index = FindField(name);
-            if (index < 0)
-            {
-                bool isDouble = sample is double || sample is float;
-                AddField(new FieldClass { Name = name, Type = isDouble ? esriFieldType.esriFieldTypeDouble
-                    : sample is string ? esriFieldType.esriFieldTypeString : esriFieldType.esriFieldTypeInteger });
-                index = FieldList.Count - 1;
-            }
-            return index;
+            if (FindField(name) >= 0)
+                return;
+            bool isDouble = sample is double || sample is float;
+            AddField(new FieldClass { Name = name, Type = isDouble ? esriFieldType.esriFieldTypeDouble
+                : sample is string ? esriFieldType.esriFieldTypeString : esriFieldType.esriFieldTypeInteger });
         }
 
         public esriGeometryType ShapeType { get; private set; }
@@ -157,29 +154,19 @@ namespace ESRI.ArcGIS.Geodatabase
         {
             m_class = featureClass;
             Shape = (IGeometry)GeometryBase.Wrap(source.Geometry);
-            Values.Add(fid);
             foreach (string name in source.Attributes.GetNames().Where(n => n != "FID"))
-            {
-                object value = source.Attributes[name];
-                int index = featureClass.FieldIndex(name, value);
-                while (Values.Count <= index)
-                    Values.Add(null);
-                Values[index] = value;
-            }
+                featureClass.AddPropertyField(name, source.Attributes[name]);
+            // One value a field; AddField extends every feature of the class from then on.
+            Values.Add(fid);
+            Values.AddRange(featureClass.FieldList.Skip(1).Select(f => source.Attributes.GetOptionalValue(f.Name)));
         }
 
         internal int OID { get { return (int)Values[0]; } }
         public IGeometry Shape { get; private set; }
         public IGeometry ShapeCopy { get { return (IGeometry)((GeometryBase)Shape).Clone(); } }
         public IFields Fields { get { return m_class; } }
-        public object get_Value(int index) { return index < Values.Count ? Values[index] : null; }
-
-        public void set_Value(int index, object value)
-        {
-            while (Values.Count < m_class.FieldList.Count)
-                Values.Add(null);
-            Values[index] = value;
-        }
+        public object get_Value(int index) { return Values[index]; }
+        public void set_Value(int index, object value) { Values[index] = value; }
 
         public void Store() { m_class.Save(); }
     }

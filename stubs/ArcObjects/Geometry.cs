@@ -262,6 +262,12 @@ namespace ESRI.ArcGIS.Geometry
 
         internal PolylineClass(NtsGeometry lines)
         {
+            SetParts(lines);
+        }
+
+        private void SetParts(NtsGeometry lines)
+        {
+            m_parts.Clear();
             for (int i = 0; i < lines.NumGeometries; i++)
                 m_parts.Add(lines.GetGeometryN(i).Coordinates.ToList());
         }
@@ -302,10 +308,7 @@ namespace ESRI.ArcGIS.Geometry
             NtsGeometry lines = ToNts();
             if (lines.IsSimple)
                 return;
-            NtsGeometry noded = UnaryUnionOp.Union(lines);
-            m_parts.Clear();
-            for (int i = 0; i < noded.NumGeometries; i++)
-                m_parts.Add(noded.GetGeometryN(i).Coordinates.ToList());
+            SetParts(UnaryUnionOp.Union(lines));
         }
     }
 
