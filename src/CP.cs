@@ -1455,11 +1455,12 @@ namespace AWAS
 					if (pTopOper.IsSimple)
 					{
 						IPointCollection pIntPoly = pTopOper.Intersect(pRivInfLine, esriGeometryDimension.esriGeometry0Dimension) as IPointCollection;
-						if (pIntPoly != null && pIntPoly.PointCount > 0)
+						if (pIntPoly != null && pIntPoly.PointCount > 0
+							&& (pIntPoly as IProximityOperator).ReturnDistance(pRivLine.FromPoint) < dMinDist)
 						{
 							pProxOp = pIntPoly as IProximityOperator;
-							// For each boundary feature that the ray crosses, the distance to the
-							// nearest crossing point is stored.
+							// A boundary feature's nearest crossing is kept only when it is nearer
+							// than the best so far, so the first boundary the ray meets wins.
 							dMinDist = pProxOp.ReturnDistance(pRivLine.FromPoint);
 							pIntPoint = pProxOp.ReturnNearestPoint(pRivLine.FromPoint, esriSegmentExtension.esriNoExtension);
 							IClone pClone = pIntPoint as IClone;

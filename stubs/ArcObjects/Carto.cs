@@ -211,18 +211,29 @@ namespace ESRI.ArcGIS.Carto
         public void AddElement(IElement element, int zorder)
         {
             m_elements.Add(element);
+            Console.WriteLine("graphic " + Describe(element));
+        }
+
+        /// <summary>Drops the element and writes it to standard output as AddElement does, marked deleted.</summary>
+        public void DeleteElement(IElement element)
+        {
+            m_elements.Remove(element);
+            Console.WriteLine("graphic deleted " + Describe(element));
+        }
+
+        private static string Describe(IElement element)
+        {
             ElementClass e = (ElementClass)element;
             IPointCollection points = e.Geometry as IPointCollection;
             IEnumerable<IPoint> coordinates = points != null
                 ? Enumerable.Range(0, points.PointCount).Select(points.get_Point) : new[] { (IPoint)e.Geometry };
-            string line = "graphic " + e.Kind + " " + string.Join(" ", coordinates.Select(p =>
+            string line = e.Kind + " " + string.Join(" ", coordinates.Select(p =>
                 string.Format(CultureInfo.InvariantCulture, "({0:0.##}, {1:0.##})", p.X, p.Y))) + " " + e.Color;
             if (e.ElementText != null)
                 line += " \"" + e.ElementText.Replace("\n", " | ") + "\"";
-            Console.WriteLine(line + " name=" + e.Name);
+            return line + " name=" + e.Name;
         }
 
-        public void DeleteElement(IElement element) { m_elements.Remove(element); }
         public void Reset() { m_next = 0; }
         public IElement Next() { return m_next < m_elements.Count ? m_elements[m_next++] : null; }
     }

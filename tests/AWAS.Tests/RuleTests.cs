@@ -68,12 +68,16 @@ namespace AWAS.Tests
         {
             using (Session s = new Session(
                 "boundary.geojson", Layers.Polygon(0, 0, 1000, 0, 1000, 700, 0, 700),
-                "creek.geojson", Layers.Line(500, 600, 700, 600)))
+                "creek.geojson", Layers.Line(500, 600, 700, 600),
+                "bounds.geojson", Layers.Lines(new double[] { 700, 0, 700, 1000 }, new double[] { 900, 0, 900, 1000 })))
             {
                 CP cp = s.Start();
                 IPolyline toRiver = Polyline(600, 500, 300, 500);
                 IPolyline line;
                 Assert.Equal(400, cp.CalcBoundaryDist(toRiver, s.Layer("boundary"), s.Layer("creek"), out line, false));
+                // Of two boundary lines that the ray crosses, the nearer one, listed first, is taken.
+                Assert.Equal(100, cp.CalcBoundaryDist(toRiver, s.Layer("bounds"), s.Layer("creek"), out line, false));
+                Assert.Equal(700, line.ToPoint.X);
                 s.Control<CheckBox>("chkUseShortestDist").Checked = true;
                 Assert.Equal(200, cp.CalcBoundaryDist(toRiver, s.Layer("boundary"), s.Layer("creek"), out line, false));
                 // The creek lies between the well and the top edge: the bottom edge is taken.

@@ -173,7 +173,12 @@ namespace AWAS.Tests
 
         public static string Line(params double[] xy)
         {
-            return Collection(new[] { Feature("LineString", "[" + Path(xy) + "]") });
+            return Lines(xy);
+        }
+
+        public static string Lines(params double[][] lines)
+        {
+            return Collection(lines.Select(xy => Feature("LineString", "[" + Path(xy) + "]")));
         }
 
         public static string Polygon(params double[] xy)
