@@ -46,7 +46,8 @@ namespace AWAS
             {
                 MessageBox.Show(ex.Message);
             }
-            m_pCP.Show();
+            if (m_pCP != null)
+                m_pCP.Show();
             base.OnActivate();
         }
 
@@ -55,7 +56,8 @@ namespace AWAS
         {
             // Hides rather than disposes, so the window object survives until the next activation
             // replaces it.
-            m_pCP.Hide();
+            if (m_pCP != null)
+                m_pCP.Hide();
             return base.OnDeactivate();
         }
 
@@ -65,8 +67,9 @@ namespace AWAS
             IMxDocument mxDocument = ArcMap.Document;
             IActiveView activeView = mxDocument.FocusMap as IActiveView;
 
-            // Right and middle clicks only pass through to the base handler.
-            if (arg.Button == MouseButtons.Left)
+            // Right and middle clicks, and every click while no options window could be built, only
+            // pass through to the base handler.
+            if (arg.Button == MouseButtons.Left && m_pCP != null)
             {
                 //Get the map point from the click origin.
                 IPoint hitPoint = activeView.ScreenDisplay.DisplayTransformation.ToMapPoint(arg.X, arg.Y);
@@ -127,6 +130,7 @@ namespace AWAS
                                     // directory.
                                     excel.StartInfo.UseShellExecute = true;
                                     excel.Start();
+                                    excel.Dispose();
                                 }
                             }
                         }

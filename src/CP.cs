@@ -487,7 +487,7 @@ namespace AWAS
 			set 
 			{
 				m_appl = value;
-				this.Map = (((IMxDocument)m_appl.Document)).ActiveView as IMap;
+				this.Map = (((IMxDocument)m_appl.Document)).FocusMap;
 			}
 		}
 
@@ -553,8 +553,9 @@ namespace AWAS
 				this.chkDeleteGraphics.Checked = Convert.ToString(key1.GetValue("DeleteOldGraphics")) == "1";
 				this.chkArithmeticMean.Checked = Convert.ToString(key1.GetValue("ArithmeticMean")) == "1";
 				this.chkHarmonicMean.Checked = Convert.ToString(key1.GetValue("HarmonicMean")) == "1";
-				this.rbTransUseZero.Checked = Convert.ToString(key1.GetValue("TransmissivityKeepZeroVals")) == "1";
+				this.rbTransUseZero.Checked = Convert.ToString(key1.GetValue("TransmissivityKeepZeroVals")) != "0";
 				this.rbTransSubValue.Checked = Convert.ToString(key1.GetValue("TransmissivityKeepZeroVals")) == "0";
+				key1.Close();
 			}
 			SetUI();
 		}
@@ -643,6 +644,11 @@ namespace AWAS
 				cmbTransGrid.SelectedIndex = 0;
 			}
 
+			if ( cmbRiver.Items.Count > 0 )
+			{
+				cmbRiver.SelectedIndex = 0;
+			}
+
 			if ( cmbBoundary.Items.Count > 0 )
 			{
 				cmbBoundary.SelectedIndex = 0;
@@ -686,6 +692,7 @@ namespace AWAS
 				key1.SetValue("ArithmeticMean", chkArithmeticMean.Checked ? "1" : "0");
 				key1.SetValue("HarmonicMean", chkHarmonicMean.Checked ? "1" : "0");
 				key1.SetValue("TransmissivityKeepZeroVals", rbTransUseZero.Checked ? "1" : "0");
+				key1.Close();
 			}
 		}
 		private void CalculateBoundaryDist(IPoint pPoint, ILayer pBndLayer, out IPoint pNearestPtOnBoundary )
@@ -776,6 +783,12 @@ namespace AWAS
 							pWTLayer = ArcGIS_utils.GetLayer( this.Map, cmbWaterTable.Text );
 							distWT = CalcDistWT(pTribCurve.ToPoint.X, pTribCurve.ToPoint.Y, pRiverLayer as IFeatureLayer, null,
 								pWTLayer as IRasterLayer, out pRiverCutLine);
+							// A trace that does not reach the river ends the query as above.
+							if (distWT[0] < 0)
+							{
+								MessageBox.Show("Unable to calculate the line from the end of the tributary line to the river.", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+								return null;
+							}
 							CalcTrans(pRiverCutLine, 0, false, out dTrans, out transWTList);
 							allTransVals.AddRange( transWTList );
 							// Only the river-distance part of the water-table trace is added. The
@@ -927,6 +940,8 @@ namespace AWAS
 				IPoint pFromPoint = pTransLine.FromPoint;
 				IRasterLayer pRasterLayer;
 				pRasterLayer = ArcGIS_utils.GetRasterLayerFromTOC(this.Map, this.cmbTransGrid.Text );
+				if ( pRasterLayer == null )
+					return false;
 
 				IRaster pRaster;
 				pRaster = pRasterLayer.Raster;
@@ -1324,11 +1339,17 @@ namespace AWAS
 						pPC.AddPoint(wlStartPoint, ref misValue, ref misValue);
 						pPC.AddPoint(toPoints[toPoints.Count - 1], ref misValue, ref misValue);
 						double dSubDist = CalcBoundaryDist(pWLTestLine, pBndLayer, pRivLayer, out pBndLine, false);
-						ArcGIS_utils.PlaceGraphicPolyLine(Appl.Document as IMxDocument, pBndLine, 0, 255, 255);
-						IPoint pEndPt = new PointClass();
-						pBndLine.QueryToPoint(pEndPt);
-						wlToPoints.Add(pEndPt);
-						rVal[1] += dSubDist;
+						// An extension that meets no boundary leaves the boundary distance unknown.
+						if (pBndLine == null)
+							rVal[1] = -1;
+						else
+						{
+							ArcGIS_utils.PlaceGraphicPolyLine(Appl.Document as IMxDocument, pBndLine, 0, 255, 255);
+							IPoint pEndPt = new PointClass();
+							pBndLine.QueryToPoint(pEndPt);
+							wlToPoints.Add(pEndPt);
+							rVal[1] += dSubDist;
+						}
 					}
 					else if (wlToPoints.Count <= 2 && pBndLayer != null)
 					{
@@ -1676,13 +1697,14 @@ namespace AWAS
 			if (pWellLayer != null)
 				AddWellFields( pWellLayer );
 
-			// Any distance unit other than meters uses the feet factor. For meters the field keeps
-			// its current value, which is 1 unless set before. Example: 100 map units become
-			// 328.1.
+			// Any distance unit other than meters uses the feet factor; meters use 1. Example: 100
+			// map units become 328.1.
 			if ( Map.DistanceUnits == esriUnits.esriFeet )
 				UnitConv = 3.2808399;
 			else if ( Map.DistanceUnits != esriUnits.esriMeters )
 				UnitConv = 3.2808399;
+			else
+				UnitConv = 1;
 
 			IFeatureSelection pFS = pWellLayer as IFeatureSelection;
 			if ( pFS == null )
@@ -1730,7 +1752,7 @@ namespace AWAS
 				int iIndex;
 
 				iIndex = pFeat.Fields.FindField(rdist_name);
-				pFeat.set_Value(iIndex, (double)r["rdist"]*UnitConv);
+				pFeat.set_Value(iIndex, (double)r["rdist"] < 0 ? -1 : (double)r["rdist"]*UnitConv);
 				iIndex = pFeat.Fields.FindField(bdist_name);
 				// A boundary distance of 0 or less is written as -1, and so is the total distance.
 				if ((double)r["bdist"] > 0 )
@@ -1841,6 +1863,7 @@ namespace AWAS
 				procCalc.StartInfo.FileName = @"excel.exe";
 				procCalc.StartInfo.UseShellExecute = true;
 				procCalc.Start();
+				procCalc.Dispose();
 			}
 			MessageBox.Show("Finished.");
 		}

@@ -1,6 +1,8 @@
 using System.Linq;
 using System.Windows.Forms;
+using ESRI.ArcGIS.ArcMapUI;
 using ESRI.ArcGIS.Carto;
+using ESRI.ArcGIS.Display;
 using ESRI.ArcGIS.Geodatabase;
 using Microsoft.Win32;
 using Xunit;
@@ -17,6 +19,9 @@ namespace AWAS.Tests
             {
                 s.Tool.Update();
                 Assert.False(s.Tool.Enabled);
+                // Activated before the host hands in its application, the tool only says why.
+                Assert.Single(Session.CloseMessageBoxes(() => s.Tool.Activate()));
+                s.Tool.Deactivate();
                 CP cp = s.Start();
                 Assert.True(s.Tool.Enabled);
                 Assert.True(cp.Visible);
@@ -41,12 +46,20 @@ namespace AWAS.Tests
                 Assert.Equal(new[] { "<ignore>", "trans" }, Items(s, "cmbTransGrid"));
                 Assert.Equal(new[] { "<ignore>", "trans" }, Items(s, "cmbWaterTable"));
                 Assert.Equal("river", s.Control<ComboBox>("cmbBoundary").Text);
+                Assert.Equal("<ignore>", s.Control<ComboBox>("cmbRiver").Text);
                 // The means can be chosen once there is a grid, the substitute once it is to be used.
                 Assert.False(s.Control<CheckBox>("chkArithmeticMean").Enabled);
                 s.Choose("cmbTransGrid", "trans");
                 Assert.True(s.Control<CheckBox>("chkArithmeticMean").Enabled);
                 s.Control<RadioButton>("rbTransSubValue").Checked = true;
                 Assert.True(s.Control<TextBox>("txtTransSubVal").Enabled);
+            }
+            // In layout view the combos still come from the document's map.
+            using (Session s = new Session(Session.StandardMap()))
+            {
+                s.Startup.Load(new MxApplicationClass(new LayoutDocument(s.Map)));
+                s.Tool.Activate();
+                Assert.Equal(new[] { "<ignore>", "wells" }, Items(s, "cmbWell"));
             }
         }
 
@@ -90,6 +103,7 @@ namespace AWAS.Tests
             using (Session s = new Session(Session.StandardMap()))
             {
                 s.StartWithRiverAndBoundary();
+                Assert.True(s.Control<RadioButton>("rbTransUseZero").Checked);
                 s.Control<CheckBox>("chkUseShortestDist").Checked = true;
                 s.Control<CheckBox>("chkHarmonicMean").Checked = true;
                 s.Control<RadioButton>("rbTransSubValue").Checked = true;
@@ -108,6 +122,16 @@ namespace AWAS.Tests
         private static string[] Items(Session s, string combo)
         {
             return s.Control<ComboBox>(combo).Items.Cast<string>().ToArray();
+        }
+
+        /// <summary>A document whose active view is its page layout, not its map.</summary>
+        private class LayoutDocument : IMxDocument, IActiveView
+        {
+            public LayoutDocument(IMap map) { FocusMap = map; }
+            public IMap FocusMap { get; private set; }
+            public IActiveView ActiveView { get { return this; } }
+            public IScreenDisplay ScreenDisplay { get { return null; } }
+            public IGraphicsContainer GraphicsContainer { get { return null; } }
         }
     }
 }

@@ -104,6 +104,19 @@ namespace AWAS.Tests
                 cp.UpdateWaterTableLayer();
                 Assert.Equal(520.7, Math.Round((double)cp.ProcessPoint(600, 500)["rdist"], 1));
             }
+            // A water table sloping away from the river: the trace from the tributary's end never meets it.
+            using (Session s = new Session(Session.StandardMap("tributary.geojson", Layers.Line(900, 700, 400, 700),
+                "wt.asc", Layers.Grid(100, (col, row) => -10 * col))))
+            {
+                CP cp = s.StartWithRiverAndBoundary();
+                s.Choose("cmbTributaries", "tributary");
+                s.Choose("cmbWaterTable", "wt");
+                cp.UpdateWaterTableLayer();
+                IDictionary<string, object> result = new Dictionary<string, object>();
+                Assert.Equal(new[] { "Unable to calculate the line from the end of the tributary line to the river." },
+                    Session.CloseMessageBoxes(() => result = cp.ProcessPoint(600, 500)));
+                Assert.Null(result);
+            }
         }
 
         [Fact]
@@ -117,6 +130,19 @@ namespace AWAS.Tests
                 s.Click(600, 500);
                 // Down the slope: (550, 450), (450, 450), (350, 450), the river at (300, 450); up it to x=900.
                 Assert.EndsWith("River Distance: 320.7 m\nBoundary Distance: 308.1 m", s.Balloon());
+                // Without a transmissivity grid the trace is measured all the same.
+                s.Choose("cmbTransGrid", "<ignore>");
+                s.Click(600, 500);
+                Assert.EndsWith("River Distance: 320.7 m\nBoundary Distance: 308.1 m", s.Balloon());
+            }
+            // Up the slope off the grid, and no boundary on past its end.
+            using (Session s = new Session(Session.StandardMap("wt.asc", Layers.Grid(100, (col, row) => 10 * col),
+                "boundary.geojson", Layers.Line(0, 950, 100, 950))))
+            {
+                s.StartWithRiverAndBoundary();
+                s.Choose("cmbWaterTable", "wt");
+                s.Click(600, 500);
+                Assert.EndsWith("River Distance: 320.7 m\nBoundary Distance: -1 m", s.Balloon());
             }
             using (Session s = new Session(Session.StandardMap("wt.asc", Layers.Grid(100, (col, row) => -10 * row))))
             {
