@@ -487,7 +487,7 @@ namespace AWAS
 			set 
 			{
 				m_appl = value;
-				this.Map = (((IMxDocument)m_appl.Document)).FocusMap;
+				this.Map = ((IMxDocument)m_appl.Document).FocusMap;
 			}
 		}
 
@@ -959,16 +959,16 @@ namespace AWAS
 
 				// Cell size comes from extent over pixel count. For example, an extent of 0..1000
 				// over 100 columns gives 10 units per cell.
-				double xcellsize = (xmax-xmin)/(double)width;
-				double ycellsize = (ymax-ymin)/(double)height;
+				double xcellsize = (xmax-xmin)/width;
+				double ycellsize = (ymax-ymin)/height;
 				IPnt pSize = new DblPntClass();
 				pSize.SetCoords(1, 1);
 
 				// Fractional pixel position of the line's start. Columns count from the left edge,
 				// rows from the top edge (ymax), as raster reads expect.
 				IPnt pUL = new DblPntClass();
-				pUL.X = (pFromPoint.X-xmin)/(double)xcellsize;
-				pUL.Y = (ymax-pFromPoint.Y)/(double)ycellsize;
+				pUL.X = (pFromPoint.X-xmin)/xcellsize;
+				pUL.Y = (ymax-pFromPoint.Y)/ycellsize;
 
 				IRasterBandCollection pRBColl;
 				IRasterBand pRB;
@@ -1016,8 +1016,8 @@ namespace AWAS
 						{
 							currDist+=segmentLength;
 							pTransLine.QueryPoint(esriSegmentExtension.esriNoExtension, currDist, false, pPtOnTransLine);
-							pUL.X=(pPtOnTransLine.X-xmin)/(double)xcellsize;
-							pUL.Y=(ymax-pPtOnTransLine.Y)/(double)ycellsize;
+							pUL.X=(pPtOnTransLine.X-xmin)/xcellsize;
+							pUL.Y=(ymax-pPtOnTransLine.Y)/ycellsize;
 							pRaster.Read(pUL, m_pixelBlock);
 							Value = m_pixelBlock.GetVal(0,0,0);
 							if ( Value != null )
@@ -1065,7 +1065,7 @@ namespace AWAS
 					curve.QueryPointAndDistance(esriSegmentExtension.esriNoExtension, newPoint, true, p1, 
 						ref distAlong, ref resultDist, ref bRightSide);
 					IProximityOperator right = (IProximityOperator)p1;
-					double nD = right.ReturnDistance((ESRI.ArcGIS.Geometry.IGeometry)newPoint);
+					double nD = right.ReturnDistance(newPoint);
 					if (nD < dDist)
 					{
 						dDist = nD;
@@ -1194,7 +1194,7 @@ namespace AWAS
 				ArcGIS_utils.PlaceGraphicPoint( Appl.Document as IMxDocument, pCurrNearestPoint, 255, 255, 0 );
 
 				IPolyline pCurve = pNearestTribFeat.ShapeCopy as IPolyline;
-				pTribCurve = pCurve as ICurve;
+				pTribCurve = pCurve;
 				pTribPoint = pCurrNearestPoint;
 				pRivLine = new PolylineClass();
 				IPointCollection4 pPtcol = pRivLine as IPointCollection4;
@@ -1260,10 +1260,10 @@ namespace AWAS
 				{
 					if ( toPoints.Count > 0 )
 					{
-						IPoint fromPoint = toPoints[0] as IPoint;
+						IPoint fromPoint = toPoints[0];
 						for ( int i=1; i < toPoints.Count; i++ )
 						{
-							IPoint endPoint = toPoints[i] as IPoint;
+							IPoint endPoint = toPoints[i];
 							ILine p1 = new LineClass();
 							p1.PutCoords(fromPoint, endPoint );
 							ArcGIS_utils.PlaceGraphicLine(Appl.Document as IMxDocument, p1, 255, 0, 0 );
@@ -1324,7 +1324,7 @@ namespace AWAS
 						p1.PutCoords(wlFromPoint, endPoint);
 						ArcGIS_utils.PlaceGraphicLine(Appl.Document as IMxDocument, p1, 0, 255, 255);
 						IProximityOperator right = (IProximityOperator)wlFromPoint;
-						totWLDist += right.ReturnDistance((ESRI.ArcGIS.Geometry.IGeometry)endPoint);
+						totWLDist += right.ReturnDistance(endPoint);
 						wlFromPoint = endPoint;
 					}
 					rVal[1] = totWLDist;
@@ -1641,10 +1641,8 @@ namespace AWAS
 			// 0.75 and count 2, so harmonic 2/0.75 = 2.7 and mean 3.0. With substitute 0.0001 the
 			// reciprocal sum becomes 10000.75 and the count 3, so harmonic rounds to 0.0 and mean
 			// to 2.0.
-			foreach (double dT in transList)
+			foreach (double dTrans in transList)
 			{
-				double dTrans = (double)dT;
-
 				if(dTrans > 0)
 				{
 					dVal += dTrans;
@@ -1653,7 +1651,7 @@ namespace AWAS
 				}
 				else if ( dMinSubVal > 0 )
 				{
-					dRecipVal += 1.0/(double)dMinSubVal;
+					dRecipVal += 1.0/dMinSubVal;
 					dVal += dMinSubVal;
 					iCount++;
 				}
@@ -1668,7 +1666,7 @@ namespace AWAS
 			}
 			if ( dVal > 0 && iCount > 0)
 			{
-				retVal[(int)enumTransCode.MEAN] = System.Math.Round(dVal/(double)iCount,1);
+				retVal[(int)enumTransCode.MEAN] = System.Math.Round(dVal/iCount,1);
 			}
 			// The raw sums are kept unrounded beside the rounded means.
 			retVal[(int)enumTransCode.HARM_SUM] = dRecipVal;
@@ -1809,7 +1807,7 @@ namespace AWAS
 						{
 							// The FID is read as an int, then used as a long key. A repeated FID
 							// replaces the earlier list.
-							transPoints[(long)(int)pFeat.get_Value(iIndex)] = transVals;
+							transPoints[(int)pFeat.get_Value(iIndex)] = transVals;
 						}
 					}
 				}

@@ -54,7 +54,7 @@ namespace ArcGIS_Utils
 			IRaster pRaster = m_waterTableRL.Raster;
 			IRasterProps pRPs = pRaster as IRasterProps;
 			IEnvelope pEnv = pRPs.Extent;
-			double cellSize = (pEnv.XMax - pEnv.XMin) / (double)pRPs.Width;
+			double cellSize = (pEnv.XMax - pEnv.XMin) / pRPs.Width;
 			IPnt pSize = new DblPntClass();
 			pSize.SetCoords(1, 1);
 			IPixelBlock pPixelBlock = ((pRaster as IRasterBandCollection).Item(0) as IRawPixels).CreatePixelBlock(pSize);
