@@ -739,8 +739,6 @@ namespace AWAS
 				pRiverLayer = ArcGIS_utils.GetLayer(Map, cmbRiver.Text);
 				if (HasValue(cmbBoundary))
 					pBoundaryLayer = ArcGIS_utils.GetLayer(Map, cmbBoundary.Text);
-				if (HasValue(cmbTributaries))
-					ArcGIS_utils.GetLayer(Map, cmbTributaries.Text);
 				double distAlong = 0;
 				if (HasValue(cmbTributaries))
 				{
@@ -1125,15 +1123,6 @@ namespace AWAS
 			if (this.cmbTributaries.SelectedIndex <= 0 || this.cmbRiver.SelectedIndex <= 0)
 				return retVal;
 
-			if ( this.cmbTransGrid.SelectedIndex > 0 )
-			{
-				IRasterLayer pTransRL;
-				pTransRL = ArcGIS_utils.GetRasterLayerFromTOC( this.Map, cmbTransGrid.Text );
-				IRaster	pTransGrid = pTransRL.Raster;
-				IRasterProps pRasterProps = pTransGrid as IRasterProps;
-				double dCellSize = pRasterProps.MeanCellSize().X;		
-			}
-
 			IPoint p1 = new PointClass();
 			p1.PutCoords(x,y);
 			IPoint pCurrNearestPoint = null;
@@ -1151,8 +1140,6 @@ namespace AWAS
 
 			while (pTribFeat != null)
 			{
-				IGeometry pShape = pTribFeat.Shape;
-
 				pCurrTribPoint = new PointClass();
 				ICurve pCurve = pTribFeat.Shape as ICurve;
 				double resultDist = 0;
@@ -1224,9 +1211,6 @@ namespace AWAS
 		public double[] CalcDistWT( double x, double y, IFeatureLayer pRivLayer, IFeatureLayer pBndLayer, 
 			IRasterLayer pWTLayer, out IPolyline pRiverLine )
 		{
-			IMxDocument pMxDoc = Appl.Document as IMxDocument;
-			IActiveView pActiveView = pMxDoc.ActiveView;
-
 			// Index 0 is river distance, index 1 is boundary distance.
 			double[] rVal = new double[2];
 			rVal[0] = -1;
@@ -1235,7 +1219,6 @@ namespace AWAS
 
 			pRiverLine = new PolylineClass();
 
-			IPoint pToPoint=new PointClass();
 			IPoint pPoint = new PointClass();
 			pPoint.PutCoords(x,y);
 
@@ -1422,7 +1405,6 @@ namespace AWAS
 			pPtCollection = new PolylineClass();
 			object Index= System.Type.Missing;
 			pPtCollection.AddPoint(pLine2.FromPoint,ref Index,ref Index);
-			IPoint pFromPoint = pLine2.FromPoint;
 			pPtCollection.AddPoint(pLine2.ToPoint,ref Index,ref Index);
 			IPolyline pInfLine = pPtCollection as IPolyline;
 			// Takes the river layer's spatial reference, so pRiverLayer must be a geodataset
@@ -1431,7 +1413,6 @@ namespace AWAS
 			IPointCollection pRivInfPtCollection;
 			pRivInfPtCollection = new PolylineClass();
 			pRivInfPtCollection.AddPoint(pLine1.FromPoint,ref Index,ref Index);
-			IPoint pRivFromPoint = pLine1.FromPoint;
 			pRivInfPtCollection.AddPoint(pLine1.ToPoint,ref Index,ref Index);
 			IPolyline pRivInfLine = pRivInfPtCollection as IPolyline;
 
@@ -1555,14 +1536,13 @@ namespace AWAS
 					IPointCollection pLine = pFeatPolyline as IPointCollection;
 					for (int i = 0; i < pLine.PointCount - 1; i++)
 					{
-						//initial cut of river line is pFromPoint.X,Y and azimuth and the other point is
+						//initial cut of river line is pRivLine.FromPoint and azimuth and the other point is
 						//manufactured to be far away in the correct azimuth.
 						//get the line closest along river line which intersects the boundary.
 						//Test the intersection points using test lines along river line for the
 						//closest one.
 						IPointCollection pSegPC = new PolylineClass();
 						pSegPC.AddPoint( pLine.get_Point(i), ref Index, ref Index);
-						pFromPoint = pLine2.FromPoint;
 						pSegPC.AddPoint( pLine.get_Point(i+1), ref Index, ref Index);
 						ILine p1 = new LineClass();
 						p1.PutCoords(pRivLine.FromPoint, pRivLine.ToPoint );

@@ -224,7 +224,6 @@ namespace ESRI.ArcGIS.Geodatabase
         IEnvelope Extent { get; }
         int Width { get; }
         int Height { get; }
-        IPnt MeanCellSize();
     }
 
     public interface IRaster
@@ -273,13 +272,6 @@ namespace ESRI.ArcGIS.Geodatabase
         }
         public int Width { get; private set; }
         public int Height { get; private set; }
-
-        public IPnt MeanCellSize()
-        {
-            IPnt size = new DblPntClass();
-            size.SetCoords(m_cellSize, m_cellSize);
-            return size;
-        }
 
         public IRasterBand Item(int index) { return this; }
 
