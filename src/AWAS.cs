@@ -141,7 +141,7 @@ namespace AWAS
                     // Any failure in the update, query or file steps ends up here as two dialogs,
                     // the message and then the stack trace.
                     MessageBox.Show(ex.Message, "Failure", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    MessageBox.Show(ex.StackTrace);;
+                    MessageBox.Show(ex.StackTrace);
                 }
             }
             base.OnMouseDown(arg);

@@ -1062,8 +1062,8 @@ namespace AWAS
 					ICurve curve = pFeat.Shape as ICurve;
 					curve.QueryPointAndDistance(esriSegmentExtension.esriNoExtension, newPoint, true, p1, 
 						ref distAlong, ref resultDist, ref bRightSide);
-					IProximityOperator right = (IProximityOperator)p1;
-					double nD = right.ReturnDistance(newPoint);
+					IProximityOperator pProxOp = (IProximityOperator)p1;
+					double nD = pProxOp.ReturnDistance(newPoint);
 					if (nD < dDist)
 					{
 						dDist = nD;
@@ -1144,9 +1144,9 @@ namespace AWAS
 				ICurve pCurve = pTribFeat.Shape as ICurve;
 				double resultDist = 0;
 				double retDistAlong = 0;
-				bool bRighSide = false;
+				bool bRightSide = false;
 				pCurve.QueryPointAndDistance(esriSegmentExtension.esriNoExtension, p1,
-					true, pCurrTribPoint, ref retDistAlong, ref resultDist, ref bRighSide);
+					true, pCurrTribPoint, ref retDistAlong, ref resultDist, ref bRightSide);
 
 				IPoint pFoundPoint = null;
 				if (pRivLayer != null)
@@ -1160,8 +1160,8 @@ namespace AWAS
 
 				if (pFoundPoint == null )
 				{
-					IProximityOperator right = pCurrTribPoint as IProximityOperator;
-					double nD = right.ReturnDistance(p1);
+					IProximityOperator pProxOp = pCurrTribPoint as IProximityOperator;
+					double nD = pProxOp.ReturnDistance(p1);
 					if (nD < dDist)
 					{
 						dDist = nD;
@@ -1306,8 +1306,8 @@ namespace AWAS
 						ILine p1 = new LineClass();
 						p1.PutCoords(wlFromPoint, endPoint);
 						ArcGIS_utils.PlaceGraphicLine(Appl.Document as IMxDocument, p1, 0, 255, 255);
-						IProximityOperator right = (IProximityOperator)wlFromPoint;
-						totWLDist += right.ReturnDistance(endPoint);
+						IProximityOperator pProxOp = (IProximityOperator)wlFromPoint;
+						totWLDist += pProxOp.ReturnDistance(endPoint);
 						wlFromPoint = endPoint;
 					}
 					rVal[1] = totWLDist;
@@ -1861,14 +1861,14 @@ namespace AWAS
 			rdist_name = "R";
 			if (HasValue(cmbWaterTable))
 				rdist_name += @"_wt";
-			rdist_name += @tribFieldTag;
+			rdist_name += tribFieldTag;
 			
 			bdist_name = "B";
 			if (HasValue(cmbWaterTable) && !chkUseShortestDist.Checked)
 				bdist_name += @"_wt";
 			else if (!chkUseShortestDist.Checked)
 				bdist_name += @"_180";
-			bdist_name += @tribFieldTag;
+			bdist_name += tribFieldTag;
 
 			harmT_name = "Tharm";
 			meanT_name = "Tmean";
@@ -1877,8 +1877,8 @@ namespace AWAS
 				harmT_name += @"_wt";
 				meanT_name += @"_wt";
 			}
-			harmT_name += @tribFieldTag;
-			meanT_name += @tribFieldTag;
+			harmT_name += tribFieldTag;
+			meanT_name += tribFieldTag;
 
 		}
 
